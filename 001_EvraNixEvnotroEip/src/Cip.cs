@@ -27,3 +27,14 @@ public enum CipPriority
     Scheduled = 2,
     Urgent = 3,
 }
+
+/// <summary>EtherNet/IP encapsulation command codes and the fixed header size.</summary>
+public static class CipEncap
+{
+    /// <summary>Command, length, session handle, status, sender context and options.</summary>
+    public const int HeaderSize = 24;
+
+    public const ushort RegisterSession = 0x0065;
+    public const ushort UnRegisterSession = 0x0066;
+    public const ushort SendRRData = 0x006F;
+}

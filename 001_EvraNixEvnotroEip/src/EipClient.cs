@@ -89,6 +89,41 @@ public sealed class EipClient : IDisposable
     public uint SessionHandle => _session;
 
     /// <summary>
+    /// TCP connect bounded by <paramref name="timeoutMs"/>, then RegisterSession (protocol version 1,
+    /// options 0), keeping the session handle the device returns. A refused or timed-out connect
+    /// throws, and so does a refused registration.
+    /// </summary>
+    public void Connect(string host, int port, int timeoutMs)
+    {
+        var tcp = new TcpClient { NoDelay = true, ReceiveTimeout = timeoutMs, SendTimeout = timeoutMs };
+        try
+        {
+            using (var cts = new CancellationTokenSource(timeoutMs))
+            {
+                try { tcp.ConnectAsync(host, port, cts.Token).AsTask().GetAwaiter().GetResult(); }
+                catch (OperationCanceledException)
+                { throw new TimeoutException($"No TCP connection to {host}:{port} within {timeoutMs} ms."); }
+            }
+
+            lock (_gate)
+            {
+                _tcp = tcp;
+                _stream = tcp.GetStream();
+                Span<byte> register = stackalloc byte[4];
+                BinaryPrimitives.WriteUInt16LittleEndian(register, 1);
+                var (header, _) = SendEncapsulation(CipEncap.RegisterSession, 0, register);
+                _session = BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(4));
+            }
+        }
+        catch
+        {
+            Dispose();
+            tcp.Dispose();
+            throw;
+        }
+    }
+
+    /// <summary>
     /// Best-effort UnRegisterSession then close.
     /// </summary>
     public void Dispose()

@@ -1,3 +1,4 @@
+using EvraNix.Drawing;
 using EvraNix.Evnotro.Eip.Signals;
 
 namespace EvraNix.WeldingMachine.Evnotro;

@@ -5,7 +5,7 @@ public static class Bits {
     /// Data bits are 1-based: bit 1 is in byte 0 and bit 9 is in byte 1. Reads past the buffer
     /// return false, and writes past it are ignored.
     /// </summary>
-    public static bool Get(ReadOnlySpan<byte> buf, int dataBit, BitOrder order) {
+    public static bool Get(ReadOnlySpan<byte> buf, int dataBit, BitOrder order = BitOrder.MsbFirst) {
         int i = dataBit - 1;
         int bi = i / 8;
         if ((uint)bi >= (uint)buf.Length) return false;

@@ -23,16 +23,16 @@ public sealed record BitField(int FirstDataBit, int LastDataBit, string Prefix, 
     public int FirstByte => (FirstDataBit - 1) / 8;
     public int LastByte => (LastDataBit - 1) / 8;
 
-    public int Raw(ReadOnlySpan<byte> buf, BitOrder o) => Bits.GetField(buf, FirstDataBit, BitCount, o);
+    public int Raw(ReadOnlySpan<byte> buf, BitOrder o = BitOrder.MsbFirst) => Bits.GetField(buf, FirstDataBit, BitCount, o);
 
-    public int Value(ReadOnlySpan<byte> buf, BitOrder o) {
+    public int Value(ReadOnlySpan<byte> buf, BitOrder o = BitOrder.MsbFirst) {
         int raw = Raw(buf, o);
         // Sign extension applies only to 16-bit Signed fields, where raw 0xFFFF reads as -1.
         // Signed fields of other widths come back unsigned.
         return Kind == RegKind.Signed && BitCount == 16 ? (short)raw : raw;
     }
 
-    public void Write(Span<byte> buf, int value, BitOrder o) => Bits.SetField(buf, FirstDataBit, BitCount, value, o);
+    public void Write(Span<byte> buf, int value, BitOrder o = BitOrder.MsbFirst) => Bits.SetField(buf, FirstDataBit, BitCount, value, o);
 
     public string Label(ReadOnlySpan<byte> buf, BitOrder o) {
         int v = Value(buf, o);

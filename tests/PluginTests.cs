@@ -79,16 +79,18 @@ public class PluginOnLoopbackTests
         await device.WireInchOn();
         Loopback.Until(() => inch.Contains(false), "the inch is released");
         Assert.Equal([true, false], inch.Take(2));
-        Assert.False(device.WireInch || Bits.Get(welder.LastEImage, DesiredEImage.Inching));
+        Assert.False(device.WireInch);
+        Loopback.Until(() => !Bits.Get(welder.LastEImage, DesiredEImage.Inching), "the welder sees no inching");
     }
 
     [Fact]
     public async Task TheViewExplainsAStandingFaultUntilTheHostResetsIt()
     {
         using var welder = Loopback.Welder(new WelderSettings { FaultCode = 31 }, new());
-        using var services = Loopback.Services(new CapturedLog());
+        var log = new CapturedLog();
+        using var services = Loopback.Services(log);
         using var device = Loopback.Device(services);
-        Loopback.Until(() => device.IsConnected && device.ErrorCodeSignal.Value == 31, "fault 31 is read");
+        Loopback.Until(() => device.IsConnected && log.Lines.Any(l => l.Contains("reports fault code 31")), "fault 31 is left standing");
 
         string html = await Loopback.Render(services, device);
         Assert.Contains("Connected", html);
@@ -97,6 +99,9 @@ public class PluginOnLoopbackTests
 
         device.RequestFailureReset();
         Loopback.Until(() => device.PowerSourceFaultSignal.Value == false, "the reset clears the fault");
+        int warned = log.Lines.Count;
+        Thread.Sleep(200);
+        Assert.Equal(warned, log.Lines.Count);       // a cleared fault is no longer reported
         Assert.DoesNotContain("Err31", await Loopback.Render(services, device));
     }
 

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using EvraNix.Evnotro.Eip;
 using EvraNix.Stubs.Welder;
 using EvraNix.WeldingMachine.Evnotro;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -25,6 +26,20 @@ public class SessionTests
         Loopback.Until(() => !session.IsConnected, "the watchdog drops the connection");
         using var again = Loopback.Welder(new WelderSettings(), lines);
         Loopback.Until(() => session.IsConnected && session.ConnectionCount == 2, "the session reconnects");
+    }
+
+    [Fact]
+    public void AnOwnershipConflictIsRetriedUntilTheWelderReapsTheStaleConnection()
+    {
+        using var welder = Loopback.Welder(new WelderSettings(), new());
+        using var stale = new EipClient();
+        stale.Connect(Loopback.Ip, EipClient.DefaultPort, 3000);
+        // Opened and never fed: the welder drops it after its 100 ms x 8 watchdog.
+        stale.ForwardOpen(ForwardOpenSpec.ExclusiveOwner() with { RpiMicroseconds = 100_000, TimeoutMultiplierCode = 1 }, 1, 1, 255, 1);
+        var log = new CapturedLog();
+        using var session = new EvnotroSession(Options, log.CreateLogger("session"));
+        Loopback.Until(() => session.IsConnected, "the session connects once the stale connection is gone");
+        Assert.Contains(log.Lines, l => l.Contains("ownership conflict (0x0106)"));
     }
 
     [Theory]

@@ -371,7 +371,7 @@ public sealed class EvnotroSession : IDisposable
         }
 
         // A real arc fault is left exactly where it is, and logged every cycle it reads.
-        if (policy.Decision == FaultResetDecision.LeftForOperator)
+        if (policy.Decision == FaultResetDecision.LeftForOperator && status.PowerSourceFailure)
         {
             _logger.LogWarning(
                 "Evnotro at {Ip} reports fault code {Code}. E12 is deliberately NOT pulsed: only Err27 " +

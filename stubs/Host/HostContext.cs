@@ -38,7 +38,7 @@ public sealed class HostContext(IServiceProvider services) : IPluginContext, IDe
             };
             if (value is null)
             {
-                error = schema is null ? $"No setting is named '{name}'." : $"{name}: '{text}' is not a {schema.Type}.";
+                error = schema is null ? $"No setting is named '{name}'." : $"{name}: '{text}' is not of type {schema.Type}.";
                 return null;
             }
             values[name] = value;

@@ -3,8 +3,6 @@ using EvraNix.Stubs.Host;
 using EvraNix.Stubs.Welder;
 using EvraNix.WeldingMachine.Evnotro;
 using EvraNix.WeldingMachine.Evnotro.Plugin;
-using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using RocketWelder.SDK.Abstractions;
@@ -61,15 +59,8 @@ internal static class Loopback
         return (EvnotroWeldingMachine)Registered(services).Factory(new ConfigSet(values), new DeviceId(Guid.NewGuid()));
     }
 
-    public static async Task<string> Render(IServiceProvider services, EvnotroWeldingMachine device)
-    {
-        await using var renderer = new HtmlRenderer(services, services.GetRequiredService<ILoggerFactory>());
-        return await renderer.Dispatcher.InvokeAsync(async () =>
-        {
-            var parameters = ParameterView.FromDictionary(new Dictionary<string, object?> { ["Device"] = device });
-            return (await renderer.RenderComponentAsync(Registered(services).ViewType, parameters)).ToHtmlString();
-        });
-    }
+    public static Task<string> Render(IServiceProvider services, EvnotroWeldingMachine device)
+        => HostContext.RenderView(services, Registered(services).ViewType, device);
 }
 
 /// <summary>Keeps every log line written through it.</summary>

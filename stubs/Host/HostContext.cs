@@ -1,6 +1,10 @@
 // Stand-in for the robot-cell host: the plug-in context it hands a plug-in, keeping the device
 // types registered, and the reading of a device's settings from Name=Value text.
 using System.Globalization;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using RocketWelder.SDK.Automation;
 using RocketWelder.SDK.Automation.Plugins;
 
@@ -50,5 +54,16 @@ public sealed class HostContext(IServiceProvider services) : IPluginContext, IDe
         }
         error = "";
         return new ConfigSet(values);
+    }
+
+    /// <summary>Renders a device view to HTML, passing the device as its <c>Device</c> parameter.</summary>
+    public static async Task<string> RenderView(IServiceProvider services, Type viewType, object device)
+    {
+        await using var renderer = new HtmlRenderer(services, services.GetRequiredService<ILoggerFactory>());
+        return await renderer.Dispatcher.InvokeAsync(async () =>
+        {
+            var parameters = ParameterView.FromDictionary(new Dictionary<string, object?> { ["Device"] = device });
+            return (await renderer.RenderComponentAsync(viewType, parameters)).ToHtmlString();
+        });
     }
 }

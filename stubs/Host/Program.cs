@@ -4,8 +4,6 @@ using System.Globalization;
 using EvraNix.Stubs.Host;
 using EvraNix.WeldingMachine.Evnotro;
 using EvraNix.WeldingMachine.Evnotro.Plugin;
-using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using RocketWelder.SDK.Abstractions;
@@ -66,17 +64,7 @@ using (device)
                 foreach (var signal in type.Signals(device))
                     Console.WriteLine($"  {signal.Metadata.Name} = {(signal.HasValue ? signal.Value.ToString(CultureInfo.InvariantCulture) : "—")}");
                 break;
-            case "view":
-                await using (var renderer = new HtmlRenderer(services, services.GetRequiredService<ILoggerFactory>()))
-                {
-                    var html = await renderer.Dispatcher.InvokeAsync(async () =>
-                    {
-                        var parameters = ParameterView.FromDictionary(new Dictionary<string, object?> { ["Device"] = device });
-                        return (await renderer.RenderComponentAsync(type.ViewType, parameters)).ToHtmlString();
-                    });
-                    Console.WriteLine(html);
-                }
-                break;
+            case "view": Console.WriteLine(await HostContext.RenderView(services, type.ViewType, device)); break;
             case "quit": return 0;
             default: Console.WriteLine(Usage); break;
         }

@@ -106,6 +106,21 @@ public class PluginOnLoopbackTests
     }
 
     [Fact]
+    public void AConfiguredFalseLeavesACommunicationFaultStanding()
+    {
+        var lines = new ConcurrentQueue<string>();
+        using var welder = Loopback.Welder(new WelderSettings { FaultCode = 27 }, lines);
+        using var services = Loopback.Services(new CapturedLog());
+        using var device = Loopback.Device(services, (EvnotroAutoResetCommsFaultsProperty.Name, false));
+        Loopback.Until(() => device.IsConnected && device.ErrorCodeSignal.Value == 27, "fault 27 is read");
+
+        var options = new EvnotroConnectionOptions();
+        Thread.Sleep(options.RpiMs * (options.FaultResetHoldCycles + options.FaultResetPulseCycles) * 4);
+        Assert.Equal(27, device.ErrorCodeSignal.Value);
+        Assert.DoesNotContain(lines, l => l.Contains("E12"));
+    }
+
+    [Fact]
     public async Task AnArcThatNeverStrikesIsWarnedOnce()
     {
         using var welder = Loopback.Welder(new WelderSettings { NoArc = true }, new());

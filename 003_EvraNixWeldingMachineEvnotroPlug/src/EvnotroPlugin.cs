@@ -124,8 +124,9 @@ public sealed class EvnotroPlugin : IPlugin
 				? reconnect : defaults.ReconnectDelayMs,
 			IgnitionTimeoutMs = config.Get<EvnotroIgnitionTimeoutMsProperty, int>() is var ignition && ignition != 0
 				? ignition : defaults.IgnitionTimeoutMs,
-			// A bool cannot carry "unset", so the shipped-true default wins in either direction.
-			AutoResetCommsFaults = config.Get<EvnotroAutoResetCommsFaultsProperty, bool>() || defaults.AutoResetCommsFaults,
+			// Read as bool? so an unset flag keeps the shipped default and a configured false turns
+			// auto-reset off.
+			AutoResetCommsFaults = config.Get<EvnotroAutoResetCommsFaultsProperty, bool?>() ?? defaults.AutoResetCommsFaults,
 		};
 		// Validation runs before any logger or session exists, so bad options never open a
 		// connection.

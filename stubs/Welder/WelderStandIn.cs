@@ -1,7 +1,7 @@
 // Stand-in for the Evnotro welder's EtherNet/IP adapter: a device is not rebuilt, so this answers
 // on loopback what the plug-in asks of one. Explicit messaging on TCP 44818 (RegisterSession,
-// UnRegisterSession, SendRRData with the Identity object, Forward_Open and Forward_Close) and class-1
-// I/O on UDP 2222. Each T→O image is computed from the last E image received and this stand-in's
+// UnRegisterSession, SendRRData with the Identity object, the Assembly object's attribute 3 of
+// instances 100 and 150, Forward_Open and Forward_Close) and class-1 I/O on UDP 2222. Each T→O image is computed from the last E image received and this stand-in's
 // own settings, with the project's own SignalMap, Bits and ScalingProfile.
 using System.Buffers.Binary;
 using System.Net;
@@ -206,6 +206,9 @@ public sealed class WelderStandIn : IDisposable
             return ForwardOpen(body, peer);
         if (service == ConnectionManager.ForwardCloseService && cls == ConnectionManager.ClassCode)
             return ForwardClose(body);
+        path.TryGetValue(0x30, out var attribute);
+        if (cls == EipClient.AssemblyClass && attribute == 3 && AssemblyData(service, instance, body) is { } assembly)
+            return assembly;
         if (service != EipClient.GetAttributeSingle)
         {
             Say($"Service 0x{service:X2} to class 0x{cls:X2}: not supported");
@@ -216,7 +219,6 @@ public sealed class WelderStandIn : IDisposable
             Say($"Get_Attribute_Single class 0x{cls:X2} instance {instance}: no such object");
             return (0x05, null, []);
         }
-        path.TryGetValue(0x30, out var attribute);
         var id = _settings.Identity;
         byte[]? value = attribute switch
         {
@@ -229,6 +231,36 @@ public sealed class WelderStandIn : IDisposable
         };
         Say($"Get_Attribute_Single identity attribute {attribute}{(value is null ? ": not supported" : "")}");
         return value is null ? ((byte)0x14, null, []) : ((byte)0x00, null, value);
+    }
+
+    /// <summary>
+    /// Attribute 3 of the Assembly object: the A image (100) read as a T→O frame carries it, the E
+    /// image (150) read, or written as an O→T frame would; null for any other request.
+    /// </summary>
+    private (byte, ushort?, byte[])? AssemblyData(byte service, int instance, ReadOnlySpan<byte> body)
+    {
+        byte[] data = [];
+        string? changed = null;
+        lock (_gate)
+        {
+            switch ((service, instance))
+            {
+                case (EipClient.GetAttributeSingle, SignalMap.ProducingAssembly):
+                    ComputeAImage(data = new byte[SignalMap.AssemblySize]);
+                    break;
+                case (EipClient.GetAttributeSingle, SignalMap.ConsumingAssembly):
+                    data = (byte[])_e.Clone();
+                    break;
+                case (EipClient.SetAttributeSingle, SignalMap.ConsumingAssembly):
+                    changed = StoreEImage(body[..Math.Min(body.Length, _e.Length)]);
+                    break;
+                default:
+                    return null;
+            }
+        }
+        Say($"{(service == EipClient.GetAttributeSingle ? "Get" : "Set")}_Attribute_Single assembly {instance}");
+        if (changed is not null) Say(changed);
+        return ((byte)0x00, null, data);
     }
 
     /// <summary>Logical segments of an EPATH, by their 8-bit type (class 0x20, instance 0x24, attribute 0x30).</summary>
@@ -306,18 +338,28 @@ public sealed class WelderStandIn : IDisposable
             {
                 if (!_open || id != _otId) continue;
                 _lastOt = DateTime.UtcNow;
-                if (image.SequenceEqual(_e)) continue;
-                bool resetRose = Bits.Get(image, DesiredEImage.FailureReset) && !Bits.Get(_e, DesiredEImage.FailureReset);
-                image.CopyTo(_e);
-                changed = "E image: " + Describe(_e);
-                if (resetRose && _faultCode != 0)
-                {
-                    changed += $"; failure reset clears Err{_faultCode}";
-                    _faultCode = 0;
-                }
+                changed = StoreEImage(image);
             }
-            Say(changed);
+            if (changed is not null) Say(changed);
         }
+    }
+
+    /// <summary>
+    /// Takes an E image as the welder's command; the line that tells of it, or null when nothing
+    /// changed. A rising E12 clears the standing fault. Called under the gate.
+    /// </summary>
+    private string? StoreEImage(ReadOnlySpan<byte> image)
+    {
+        if (image.SequenceEqual(_e)) return null;
+        bool resetRose = Bits.Get(image, DesiredEImage.FailureReset) && !Bits.Get(_e, DesiredEImage.FailureReset);
+        image.CopyTo(_e);
+        var changed = "E image: " + Describe(_e);
+        if (resetRose && _faultCode != 0)
+        {
+            changed += $"; failure reset clears Err{_faultCode}";
+            _faultCode = 0;
+        }
+        return changed;
     }
 
     private static string Describe(byte[] e)

@@ -252,7 +252,7 @@ public sealed class WelderStandIn : IDisposable
                     data = (byte[])_e.Clone();
                     break;
                 case (EipClient.SetAttributeSingle, SignalMap.ConsumingAssembly):
-                    changed = StoreEImage(body[..Math.Min(body.Length, _e.Length)]);
+                    changed = StoreEImage(body);
                     break;
                 default:
                     return null;
@@ -332,7 +332,7 @@ public sealed class WelderStandIn : IDisposable
             // Count, sequenced address item (id, sequence), data item (CIP sequence, Run/Idle, E image).
             if (n < 24 || BinaryPrimitives.ReadUInt16LittleEndian(buf.AsSpan(2)) != 0x8002) continue;
             uint id = BinaryPrimitives.ReadUInt32LittleEndian(buf.AsSpan(6));
-            var image = buf.AsSpan(24, Math.Min(n - 24, _e.Length));
+            var image = buf.AsSpan(24, n - 24);
             string? changed = null;
             lock (_gate)
             {
@@ -350,6 +350,7 @@ public sealed class WelderStandIn : IDisposable
     /// </summary>
     private string? StoreEImage(ReadOnlySpan<byte> image)
     {
+        image = image[..Math.Min(image.Length, _e.Length)];
         if (image.SequenceEqual(_e)) return null;
         bool resetRose = Bits.Get(image, DesiredEImage.FailureReset) && !Bits.Get(_e, DesiredEImage.FailureReset);
         image.CopyTo(_e);
@@ -388,7 +389,7 @@ public sealed class WelderStandIn : IDisposable
                 if (_open)
                 {
                     sequence++;
-                    frame = new byte[22 + SignalMap.AssemblySize];
+                    frame = new byte[20 + SignalMap.AssemblySize];
                     BinaryPrimitives.WriteUInt16LittleEndian(frame, 2);
                     BinaryPrimitives.WriteUInt16LittleEndian(frame.AsSpan(2), 0x8002);
                     BinaryPrimitives.WriteUInt16LittleEndian(frame.AsSpan(4), 8);

@@ -84,6 +84,21 @@ public class PluginOnLoopbackTests
     }
 
     [Fact]
+    public async Task AWireInchIsReleasedOnTheWelderTooWhenItStopsBeingReady()
+    {
+        using var welder = Loopback.Welder(new WelderSettings(), new());
+        using var services = Loopback.Services(new CapturedLog());
+        using var device = Loopback.Device(services);
+        Loopback.Until(() => device.IsConnected, "the device connects");
+        await device.WireInchOn();
+        Loopback.Until(() => Bits.Get(welder.LastEImage, DesiredEImage.Inching), "the welder inches");
+
+        welder.CommunicationReady = false;
+        Loopback.Until(() => !device.IsConnected && !device.WireInch, "the host sees the link down and no inch");
+        Loopback.Until(() => !Bits.Get(welder.LastEImage, DesiredEImage.Inching), "the welder stops inching");
+    }
+
+    [Fact]
     public async Task TheViewExplainsAStandingFaultUntilTheHostResetsIt()
     {
         using var welder = Loopback.Welder(new WelderSettings { FaultCode = 31 }, new());

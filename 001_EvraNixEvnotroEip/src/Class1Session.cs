@@ -86,6 +86,8 @@ public sealed class Class1Session : IDisposable
     public void Start()
     {
         var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+        // Held at once, so Dispose also closes a socket whose bind or multicast join throws.
+        _socket = socket;
         socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
         // Bind to IoPort so the device's unicast and multicast T→O traffic both arrive here.
         socket.Bind(new IPEndPoint(IPAddress.Any, IoPort));
@@ -102,7 +104,6 @@ public sealed class Class1Session : IDisposable
 
         // Everything is assigned before the threads start, because both loops dereference _socket
         // and share the token.
-        _socket = socket;
         _cts = new CancellationTokenSource();
         var ct = _cts.Token;
 

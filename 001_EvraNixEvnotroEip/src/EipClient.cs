@@ -374,14 +374,14 @@ public sealed class EipClient : IDisposable
             stream.Flush();
 
             byte[] reply = ReadExactly(stream, CipEncap.HeaderSize);
+            int len = BinaryPrimitives.ReadUInt16LittleEndian(reply.AsSpan(2));
+            byte[] payload = len > 0 ? ReadExactly(stream, len) : [];
             // The encapsulation status is at offset 8 of the header. Any non-zero value throws
-            // before the payload is read, so the payload bytes stay unread on the stream.
+            // after the payload is read, so the next reply starts at its own header.
             uint status = BinaryPrimitives.ReadUInt32LittleEndian(reply.AsSpan(8));
             if (status != 0)
                 throw new InvalidOperationException($"Encapsulation error 0x{status:X8} on command 0x{command:X4}.");
 
-            int len = BinaryPrimitives.ReadUInt16LittleEndian(reply.AsSpan(2));
-            byte[] payload = len > 0 ? ReadExactly(stream, len) : [];
             return (reply, payload);
         }
     }

@@ -457,10 +457,11 @@ public sealed class EvnotroWeldingMachine : IWeldingMachine
         // neither is rewritten while the machine is down — leaving them latched would say the arc was fine.
         Publish(_robotMotionRelease, connected);
         // Only the loss of the link clears these; a reconnect leaves them to the next producing
-        // assembly.
+        // assembly. The inch is cleared in the desired assembly too, since OnHostSet skips the echo.
         if (!connected)
         {
             Publish(_arcStable, false);
+            _session.Desired.WireInch = false;
             Publish(_wireInch, false);
         }
     }

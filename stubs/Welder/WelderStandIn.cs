@@ -89,6 +89,9 @@ public sealed class WelderStandIn : IDisposable
     /// <summary>The last E image read out of the O→T frames.</summary>
     public byte[] LastEImage { get { lock (_gate) return (byte[])_e.Clone(); } }
 
+    /// <summary>A07, communication ready; a test may drop it while the images keep flowing.</summary>
+    public bool CommunicationReady { get; set; } = true;
+
     public WelderStandIn(WelderSettings settings)
     {
         _settings = settings;
@@ -414,7 +417,7 @@ public sealed class WelderStandIn : IDisposable
     private void ComputeAImage(Span<byte> a)
     {
         var scale = ScalingProfile.Assumed;
-        Bits.Set(a, AImageStatus.CommunicationReadyBit, true, DesiredEImage.Wire);
+        Bits.Set(a, AImageStatus.CommunicationReadyBit, CommunicationReady, DesiredEImage.Wire);
         Bits.Set(a, 28, !_settings.FeederFault, DesiredEImage.Wire); // A28 wire feeder OK
         bool weld = Bits.Get(_e, DesiredEImage.StartWelding) && Bits.Get(_e, DesiredEImage.RobotReady) && !_settings.NoArc;
         if (weld)

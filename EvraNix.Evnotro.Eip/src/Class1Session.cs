@@ -88,7 +88,7 @@ public sealed class Class1Session : IDisposable
         var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
         // Held at once, so Dispose also closes a socket whose bind or multicast join throws.
         _socket = socket;
-        socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
+        socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
         // Bind to IoPort so the device's unicast and multicast T→O traffic both arrive here.
         socket.Bind(new IPEndPoint(IPAddress.Any, IoPort));
         // The 500 ms timeout lets ReceiveLoop wake up and check for cancellation even when the

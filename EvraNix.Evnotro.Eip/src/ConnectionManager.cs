@@ -34,7 +34,7 @@ public sealed record ForwardOpenSpec
 
     /// <summary>When true, socket information with the I/O port is included.</summary>
     public bool IncludeSocketInfo { get; init; } = true;
-    public ushort IoPort { get; init; } = 2222;
+    public ushort IoPort { get; init; } = Class1Session.IoPort;
 
     /// <summary>
     /// The O→T wire size counts the 4-byte Run/Idle header only when it is enabled. With the

@@ -165,13 +165,13 @@ public sealed class EvnotroPlugin : IPlugin
 		{
 			FeedbackCurrentFullScaleA =
 				Positive(config.Get<EvnotroFeedbackCurrentFullScaleAProperty, double>(),
-					defaults.FeedbackCurrentFullScaleA, "EvnotroFeedbackCurrentFullScaleA"),
+					defaults.FeedbackCurrentFullScaleA, EvnotroFeedbackCurrentFullScaleAProperty.Name),
 			FeedbackVoltageFullScaleV =
 				Positive(config.Get<EvnotroFeedbackVoltageFullScaleVProperty, double>(),
-					defaults.FeedbackVoltageFullScaleV, "EvnotroFeedbackVoltageFullScaleV"),
+					defaults.FeedbackVoltageFullScaleV, EvnotroFeedbackVoltageFullScaleVProperty.Name),
 			FeedbackWireFeedFullScaleCmMin =
 				Positive(config.Get<EvnotroFeedbackWireFeedFullScaleCmMinProperty, double>(),
-					defaults.FeedbackWireFeedFullScaleCmMin, "EvnotroFeedbackWireFeedFullScaleCmMin"),
+					defaults.FeedbackWireFeedFullScaleCmMin, EvnotroFeedbackWireFeedFullScaleCmMinProperty.Name),
 			IsAssumed = !measured
 		};
 	}

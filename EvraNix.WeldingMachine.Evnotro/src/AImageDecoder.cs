@@ -23,7 +23,7 @@ public static class AImageDecoder
         ArgumentNullException.ThrowIfNull(scaling);
         // A length check, not a minimum: 36 or 38 bytes both throw, so a short read or a padded
         // buffer never decodes as feedback.
-        if (span.Length != 37)
+        if (span.Length != SignalMap.AssemblySize)
             throw new ArgumentException(
                 $"The producing image is exactly 37 bytes; got {span.Length}.",
                 nameof(span));

@@ -46,7 +46,7 @@ public sealed class DesiredEImage
     /// Starts all zero, so every bit is deasserted and the JOB field reads 0 until a value is
     /// written.
     /// </summary>
-    private readonly byte[] _image = new byte[37];
+    private readonly byte[] _image = new byte[SignalMap.AssemblySize];
     /// <summary>
     /// Pulse and gap counters are never both positive at once: a gap zeroes the pulse count, and
     /// the gap's end loads the queued pulse.

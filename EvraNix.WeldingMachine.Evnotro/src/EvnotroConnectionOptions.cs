@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Numerics;
+using EvraNix.Evnotro.Eip;
+using EvraNix.Evnotro.Eip.Signals;
 
 namespace EvraNix.WeldingMachine.Evnotro;
 
@@ -25,13 +27,13 @@ public sealed record EvnotroConnectionOptions
     /// A four-part literal IPv4 address, because the transport it feeds builds one with
     /// IPAddress.Parse and nothing else — there is no fallback to a host name.
     /// </summary>
-    public string Ip { get; init; } = "192.168.0.2";
+    public string Ip { get; init; } = SignalMap.DefaultHost;
 
     /// <summary>
     /// The default here is the port EtherNet/IP uses for explicit messaging over TCP; Validate
     /// accepts any value from 1 to 65535.
     /// </summary>
-    public int Port { get; init; } = 44818;
+    public int Port { get; init; } = EipClient.DefaultPort;
 
     /// <summary>
     /// RpiMs is the cycle time of the connection. Validate caps it at 3200, so RpiMicroseconds

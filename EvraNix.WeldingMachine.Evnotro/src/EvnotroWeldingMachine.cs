@@ -354,11 +354,11 @@ public sealed class EvnotroWeldingMachine : IWeldingMachine
     {
         // 0 is the value on the wire before anything has been written and never resolves to a recipe,
         // so only 1–99 are accepted.
-        if (jobNumber is < 1 or > 99)
+        if (jobNumber is < DesiredEImage.MinJobNumber or > DesiredEImage.MaxJobNumber)
         {
             _logger.LogWarning(
                 "Evnotro: JOB number {Job} is outside the accepted range {Min}–{Max} and the write is ignored. 0 is the value on the wire before anything has been written and never resolves to a recipe.",
-                jobNumber, 1, 99);
+                jobNumber, DesiredEImage.MinJobNumber, DesiredEImage.MaxJobNumber);
             return;
         }
 

@@ -292,15 +292,15 @@ public sealed class EipClient : IDisposable
         //      null address item (type 0x0000, length 0),
         //      unconnected data item (type 0x00B2, length), followed by any extra items.
         // extraItemCount is INCLUDED in that count.
-        System.Span<byte> frame = stackalloc byte[16 + messageRouterRequest.Length + extraItems.Length];
+        Span<byte> frame = stackalloc byte[16 + messageRouterRequest.Length + extraItems.Length];
         BinaryPrimitives.WriteUInt32LittleEndian(frame[0..],  0);         // interface handle, CIP
-        BinaryPrimitives.WriteUInt16LittleEndian(frame[4..],  (ushort)5); // timeout, seconds
+        BinaryPrimitives.WriteUInt16LittleEndian(frame[4..],  5); // timeout, seconds
         // Two fixed items, the null address item and the unconnected data item, plus any
         // caller-supplied extra items.
         BinaryPrimitives.WriteUInt16LittleEndian(frame[6..],  (ushort)(2 + extraItemCount));
-        BinaryPrimitives.WriteUInt16LittleEndian(frame[8..],  (ushort)0x0000);
-        BinaryPrimitives.WriteUInt16LittleEndian(frame[10..], (ushort)0);
-        BinaryPrimitives.WriteUInt16LittleEndian(frame[12..], (ushort)0x00B2);
+        BinaryPrimitives.WriteUInt16LittleEndian(frame[8..],  0x0000);
+        BinaryPrimitives.WriteUInt16LittleEndian(frame[10..], 0);
+        BinaryPrimitives.WriteUInt16LittleEndian(frame[12..], 0x00B2);
         BinaryPrimitives.WriteUInt16LittleEndian(frame[14..], (ushort)messageRouterRequest.Length);
         messageRouterRequest.CopyTo(frame[16..]);
         if (!extraItems.IsEmpty) extraItems.CopyTo(frame[(16 + messageRouterRequest.Length)..]);

@@ -19,9 +19,6 @@ public sealed class EvnotroPlugin : IPlugin
 	/// </summary>
 	public const string DeviceTypeKey = "EvnotroWeldingMachine_ArtsenPlusPro";
 	public const string InterfaceTypeKey = "IWeldingMachine";
-	public EvnotroPlugin()
-	{
-	}
 
 	public void Configure(IPluginContext context)
 	{
@@ -37,8 +34,8 @@ public sealed class EvnotroPlugin : IPlugin
 			BuildSchemas(),
 			(config, id) => Build(config, id, context.Services),
 			static device =>
-				((global::EvraNix.WeldingMachine.Evnotro.EvnotroWeldingMachine)device).Signals,
-			typeof(global::EvraNix.WeldingMachine.Evnotro.EvnotroWelderView)));
+				((EvnotroWeldingMachine)device).Signals,
+			typeof(EvnotroWelderView)));
 	}
 
 	/// <summary>
@@ -47,7 +44,7 @@ public sealed class EvnotroPlugin : IPlugin
 	/// </summary>
 	public static ConfigPropertySchema[] BuildSchemas()
 	{
-		var defaults = new global::EvraNix.WeldingMachine.Evnotro.EvnotroConnectionOptions();
+		var defaults = new EvnotroConnectionOptions();
 		// Scaling defaults are written with the invariant culture so a decimal comma never enters
 		// the stored text.
 		var assumedScaling = ScalingProfile.Assumed;
@@ -97,7 +94,7 @@ public sealed class EvnotroPlugin : IPlugin
 	/// Builds the live device from its configuration. A zero falls back to the library default;
 	/// the options are validated before the session is created.
 	/// </summary>
-	public static global::EvraNix.WeldingMachine.Evnotro.EvnotroWeldingMachine Build(
+	public static EvnotroWeldingMachine Build(
 		ConfigSet config, RocketWelder.SDK.Abstractions.DeviceId id, IServiceProvider services)
 	{
 		// Both arguments are checked up front so a missing one fails here rather than deep inside
@@ -107,7 +104,7 @@ public sealed class EvnotroPlugin : IPlugin
 
 		// A fresh options instance supplies the fallback for every setting that reads as zero or
 		// null.
-		var defaults = new global::EvraNix.WeldingMachine.Evnotro.EvnotroConnectionOptions();
+		var defaults = new EvnotroConnectionOptions();
 		// Zero stands for "unset" on the int settings, so a configured 0 can never be chosen for
 		// them.
 		var options = defaults with
@@ -144,8 +141,8 @@ public sealed class EvnotroPlugin : IPlugin
 			?? Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance;
 		// The category carries the IP, so logs from several welders in one cell stay apart.
 		var logger = loggerFactory.CreateLogger($"Evnotro[{options.Ip}]");
-		var session = new global::EvraNix.WeldingMachine.Evnotro.EvnotroSession(options, logger);
-		return new global::EvraNix.WeldingMachine.Evnotro.EvnotroWeldingMachine(id, session, options, scaling, arcStable, logger)
+		var session = new EvnotroSession(options, logger);
+		return new EvnotroWeldingMachine(id, session, options, scaling, arcStable, logger)
 		{
 			// Mode is set after construction, from a value ParseMode has already checked against
 			// the wire map.
@@ -223,7 +220,7 @@ public sealed class EvnotroPlugin : IPlugin
 				EvnotroModeProperty.Name);
 		}
 		// Refuse a mode the machine cannot run rather than store it.
-		if (global::EvraNix.WeldingMachine.Evnotro.WeldingModeMap.ToWireValue(mode) is null)
+		if (WeldingModeMap.ToWireValue(mode) is null)
 		{
 			throw new ArgumentException(
 				$"{EvnotroModeProperty.Name} is '{configured}', which this welder has no working mode for. " +

@@ -1,7 +1,6 @@
 using EvraNix.Drawing;
 using EvraNix.Evnotro.Eip.Signals;
 using EvraNix.Signals;
-using EvraNix.WeldingMachine.Evnotro;
 using Microsoft.Extensions.Logging;
 using RocketWelder.SDK.Abstractions;
 using RocketWelder.SDK.Devices.Welding;

@@ -198,7 +198,7 @@ public sealed class EvnotroPlugin : IPlugin
 		if (!Enum.TryParse<ArcStableSource>(configured, true, out var source))
 		{
 			throw new ArgumentException(
-				$"{EvnotroArcStableSourceProperty.Name} is '{configured}'; it must be A01, A03 or A01AndA03 (ADR-013).",
+				$"{EvnotroArcStableSourceProperty.Name} is '{configured}'; it must be A01, A03 or A01AndA03.",
 				EvnotroArcStableSourceProperty.Name);
 		}
 		return source;

@@ -127,7 +127,7 @@ public sealed record EvnotroConnectionOptions
         // earlier field has passed.
         Require(Port is >= 1 and <= 65535, nameof(Port), Port, "1–65535");
         Require(RpiMs is >= 1 and <= 3200, nameof(RpiMs), RpiMs,
-            "1–3200 ms (design.md §7.2 row 10)");
+            "1–3200 ms");
         Require(ConnectTimeoutMs is >= 500 and <= 30_000, nameof(ConnectTimeoutMs), ConnectTimeoutMs,
             "500–30000 ms");
         Require(ReconnectDelayMs is >= 250 and <= 60_000, nameof(ReconnectDelayMs), ReconnectDelayMs,

@@ -564,7 +564,7 @@ public sealed class EvnotroWeldingMachine : IWeldingMachine
 
         _assumedScalingWarned = true;
         _logger.LogWarning(
-            "Evnotro: the scaling profile is ASSUMED — no full-scale value has been measured against a real Artsen Plus/Pro 500 (bench item B-1). Current, voltage and wire-feed readings are proportional but their absolute values are not trustworthy. Set ScalingMeasured once B-1 is closed.");
+            "Evnotro: the scaling profile is ASSUMED — no full-scale value has been measured against a real Artsen Plus/Pro 500. Current, voltage and wire-feed readings are proportional but their absolute values are not trustworthy. Set ScalingMeasured once the full scales have been measured.");
     }
 
     // =====================================================================================

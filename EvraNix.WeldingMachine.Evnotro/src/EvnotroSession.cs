@@ -69,7 +69,7 @@ public sealed class EvnotroSession : IDisposable
     }
 
     /// <summary>
-    /// Re-renders the T→O image on a progress update.
+    /// Re-renders the O→T image whenever the desired image changes.
     /// </summary>
     /// <remarks>
     /// If there is no connection this does nothing, and that is deliberate: the next
